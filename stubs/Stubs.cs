@@ -47,14 +47,14 @@ static class Stubs
                 File.AppendAllText("browser.log", command + "\n");
             Environment.Exit(0);
         }).Start();
-        long read = File.Exists("page.txt") ? new FileInfo("page.txt").Length : 0;
+        int read = File.Exists("page.txt") ? File.ReadAllBytes("page.txt").Length : 0;
         while (true)
         {
             Thread.Sleep(200);
             var bytes = File.Exists("page.txt") ? File.ReadAllBytes("page.txt") : new byte[0];
             if (bytes.Length <= read)
                 continue;
-            foreach (var call in Encoding.UTF8.GetString(bytes, (int)read, bytes.Length - (int)read).Split('\n'))
+            foreach (var call in Encoding.UTF8.GetString(bytes, read, bytes.Length - read).Split('\n'))
                 if (call.Trim() != "")
                     output.WriteLine(call.Trim());
             read = bytes.Length;
