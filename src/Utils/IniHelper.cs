@@ -23,9 +23,10 @@ namespace KDKTCourseLiving.Utils
                 int index = IndexOf(lines, section, key);
                 if (index < 0)
                 {
-                    if (!lines.Contains("[" + section + "]"))
-                        lines.Add("[" + section + "]");
-                    index = lines.IndexOf("[" + section + "]") + 1;
+                    var header = "[" + section + "]";
+                    if (!lines.Contains(header))
+                        lines.Add(header);
+                    index = lines.IndexOf(header) + 1;
                     lines.Insert(index, "");
                 }
                 lines[index] = key + "=" + value;
@@ -41,12 +42,12 @@ namespace KDKTCourseLiving.Utils
 
         private static int IndexOf(List<string> lines, string section, string key)
         {
-            string current = null;
+            bool inSection = false;
             for (int i = 0; i < lines.Count; i++)
             {
                 if (lines[i].StartsWith("["))
-                    current = lines[i];
-                else if (current == "[" + section + "]" && lines[i].StartsWith(key + "="))
+                    inSection = lines[i] == "[" + section + "]";
+                else if (inSection && lines[i].StartsWith(key + "="))
                     return i;
             }
             return -1;

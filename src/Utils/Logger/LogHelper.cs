@@ -20,10 +20,11 @@ namespace KDKTCourseLiving.Utils.Logger
         private static void Write(string level, string msg)
         {
             var dir = Path.Combine(EnvironmentHelper.GetRootDir(), "logs");
+            var now = DateTime.Now;
             lock (LogLock)
             {
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd") + ".log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {globalInfo} {msg}{Environment.NewLine}");
+                File.AppendAllText(Path.Combine(dir, now.ToString("yyyyMMdd") + ".log"), $"{now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {globalInfo} {msg}{Environment.NewLine}");
             }
         }
     }
