@@ -100,9 +100,9 @@ namespace ZxLauncher
             {
                 method.Invoke(this, args.ToArray());
             }
-            catch
+            catch (Exception ex)
             {
-                LogHelper.Warn("执行反射 异常 信息：" + msg);
+                LogHelper.Warn("执行反射 异常 信息：" + msg + "异常信息：" + ex.ToString());
             }
         }
 
@@ -137,6 +137,7 @@ namespace ZxLauncher
         {
             var regSubKey = Registry.ClassesRoot.OpenSubKey(@"http\shell\open\command\");
             string regValue = regSubKey.GetValue("").ToString();
+            regSubKey.Close();
             string browserPath = null;
             if (regValue.StartsWith("\""))
                 browserPath = regValue.Substring(1, regValue.IndexOf('"', 1) - 1);
@@ -285,9 +286,11 @@ namespace ZxLauncher
                 LogHelper.Info("直播客户端已连接 " + clientInfo);
             });
         }
+        private System.Timers.Timer heartTimer;
         public void LiveHeart()
         {
-            System.Timers.Timer timer = new System.Timers.Timer(3000);
+            heartTimer?.Dispose();
+            System.Timers.Timer timer = heartTimer = new System.Timers.Timer(3000);
             timer.Elapsed += (object sender, System.Timers.ElapsedEventArgs e) =>
             {
                 if (IsClientAlive)
