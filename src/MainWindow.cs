@@ -62,10 +62,8 @@ namespace ZxLauncher
         {
             if (m.Msg == NativeConst.WM_COPYDATA)
             {
-                COPYDATASTRUCT cds_FormB = new COPYDATASTRUCT();
-                Type myType = cds_FormB.GetType();
-                cds_FormB = (COPYDATASTRUCT)m.GetLParam(myType);//获取参数结构体
-                var receiveMsg = cds_FormB.lpData;
+                COPYDATASTRUCT copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));//获取参数结构体
+                var receiveMsg = copyData.lpData;
                 OnCopyData(receiveMsg);
             }
             else
