@@ -86,7 +86,7 @@ namespace ZxLauncher
             var args = new List<object>();
             if (operationInfo.NativeMethodInfo.Arguments!=null)
             {
-                args = ((object[])operationInfo.NativeMethodInfo.Arguments).ToList();
+                args = operationInfo.NativeMethodInfo.Arguments.ToList();
             }
             args.Add(operationInfo);
             if (method == null)
@@ -249,7 +249,7 @@ namespace ZxLauncher
         {
             var isManual = IniHelper.Ini_Read("Exit", "IsManual").ToInt32();
             IniHelper.Ini_Write("Exit", "IsManual", "0");
-            Argument.SetParameter(process.StartInfo.Arguments.ToString());
+            Argument.SetParameter(process.StartInfo.Arguments);
             if ((process.ExitCode == 0) || isManual == 1)
             {
                 //主动退出
@@ -274,8 +274,7 @@ namespace ZxLauncher
         {
             PipeInfo.PipeServer = new PipeServer("LauncherServerPipe", (msg) =>
             {
-                var guid = Guid.Empty;
-                MutexLock.MutexExec(MutexLock.GetFilePathMutexKey(guid.ToString()), () =>
+                MutexLock.MutexExec(MutexLock.GetFilePathMutexKey(Guid.Empty.ToString()), () =>
                 {
                     OnPipeClientMessage(msg);
                 });
