@@ -129,7 +129,7 @@ namespace ZxLauncher
         }
         public void jsExitLauncher(BrowserOperationInfo operationInfo)
         {
-            ProcessManager.KillProgress("ZxLauncher");
+            ProcessManager.KillProcess("ZxLauncher");
         }
         public void browserLoadUrl(string url, BrowserOperationInfo operationInfo)
         {

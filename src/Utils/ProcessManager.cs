@@ -20,7 +20,7 @@ namespace KDKTCourseLiving.Utils
             LaunchProcess(exeName, arguments);
         }
 
-        public static void KillProgress(string processName)
+        public static void KillProcess(string processName)
         {
             foreach (var process in Process.GetProcessesByName(processName))
                 process.Kill();
